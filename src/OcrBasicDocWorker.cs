@@ -7,6 +7,8 @@ using Soneta.Types;
 using Soneta.Workflow.Dms;
 using System;
 
+[assembly: Worker(typeof(ocrExt.OcrBasicDocWorker), typeof(BasicDocument))]
+
 namespace ocrExt
 {
     /// <summary>

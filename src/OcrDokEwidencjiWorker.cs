@@ -8,6 +8,8 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 
+[assembly: Worker(typeof(ocrExt.OcrDokEwidencjiWorker), typeof(DokEwidencji))]
+
 namespace ocrExt
 {
     /// <summary>

@@ -10,6 +10,8 @@ using Soneta.Kasa;
 using Soneta.Types;
 using Soneta.Workflow.Dms;
 
+[assembly: Worker(typeof(ocrExt.OcrTupleWorker), typeof(DbTuple))]
+
 namespace ocrExt
 {
     /// <summary>
