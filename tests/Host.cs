@@ -3,10 +3,12 @@ using ocrExt;
 using Soneta.Business;
 using Soneta.Business.Db;
 using Soneta.Core;
+using Soneta.Core.DbTuples;
 using Soneta.CRM;
 using Soneta.EwidencjaVat;
 using Soneta.Kasa;
 using Soneta.Types;
+using Soneta.Workflow.Dms;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -65,6 +67,18 @@ namespace ocrExt.Tests
             Kasa.Platnosci.AddRow(new Platnosc(dok) { SposobZaplaty = Kasa.SposobyZaplaty.WgNazwy["Gotówka"] });
             Attach(dok, "faktura.pdf", Pdf(lines));
             return dok;
+        }
+
+        public DbTuple Tuple(bool withBasicDocument = false)
+        {
+            var tuple = new DbTuple();
+            DbTuplesModule.GetInstance(Session).DbTuples.AddRow(tuple);
+            if (withBasicDocument)
+            {
+                tuple.BasicDocument = new BasicDocument { DbTuple = tuple };
+                DmsModule.GetInstance(Session).BasicDocuments.AddRow(tuple.BasicDocument);
+            }
+            return tuple;
         }
 
         public void Attach(Row row, string name, byte[] data)
