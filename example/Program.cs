@@ -46,8 +46,9 @@ GuidedRow dok;
 switch (Option("--dokument") ?? "zakup")
 {
     case "krotka":
-        dok = new DbTuple();
-        DbTuplesModule.GetInstance(session).DbTuples.AddRow((DbTuple)dok);
+        var single = new DbTuple();
+        DbTuplesModule.GetInstance(session).DbTuples.AddRow(single);
+        dok = single;
         break;
     case "dms":
         var tuple = new DbTuple();
