@@ -36,6 +36,9 @@ namespace ocrExt
                 if (dok != value)
                 {
                     dok = value;
+                    // Nothing of the previous document is kept.
+                    DocOcr = null;
+                    Attachment = null;
                     if (OcrAttachment != null)
                     {
                         // Loads a previously saved result, so DocOcr is set before any new OCR
@@ -139,7 +142,7 @@ namespace ocrExt
         {
             try
             {
-                var texp = new StreamReader(OcrAttachment.SaveToStream());
+                using var texp = new StreamReader(OcrAttachment.SaveToStream());
 
                 var jsontext = texp.ReadToEnd();
 
@@ -174,7 +177,8 @@ namespace ocrExt
                 var path = (Path.GetTempPath() + "\\" + Attachment.Name);
                 // The service takes a file path, so the attachment is written to the temp folder
                 // under its own name.
-                CopyStream(Attachment.SaveToStream(), path);
+                using (var pdf = Attachment.SaveToStream())
+                    CopyStream(pdf, path);
                 int numberOfPages = 0;
                 if (File.Exists(path))
                 {
@@ -196,8 +200,7 @@ namespace ocrExt
                     }
                     else if (response != null && response.Document == null)
                     {
-                        // Returns before the temp file is deleted, so the copied PDF stays in the
-                        // temp folder.
+                        File.Delete(path);
                         return response.Message;
                     }
 
@@ -273,8 +276,8 @@ namespace ocrExt
             if (DocOcr != null)
             {//szukanie kontrahenta
                 var nip = DocOcr.SellerContractor.Tin;
-                // An empty tax number skips the search, so the result is null.
-                if (nip != "")
+                // An empty or missing tax number skips the search, so the result is null.
+                if (!string.IsNullOrEmpty(nip))
                 {
                     var core = CRMModule.GetInstance(Dokument.Session);
                     var noBlock = new FieldCondition.Equal("Blokada", false);

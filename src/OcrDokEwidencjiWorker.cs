@@ -96,6 +96,9 @@ namespace ocrExt
                 if (ocrExt.DocOcr.VatPositions.Count > 0)
                 {
                     var module = EwidencjaVatModule.GetInstance(Dokument.Session);
+                    // A new run replaces the VAT elements of an earlier one instead of adding to them.
+                    foreach (var old in module.EleEwidencjiVATT.Where(e => e.Dokument == Dokument))
+                        old.Delete();
 
                     if (Dokument is SprzedazEwidencja)
                     {

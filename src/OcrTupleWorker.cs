@@ -116,9 +116,8 @@ namespace ocrExt
                         sposobZaplaty = element;
                         break;
                     }
-                    // With an empty OCR form every name contains "", so the last method in the
-                    // list becomes the fallback.
-                    if (element.Nazwa.ToLower().Contains(payment))
+                    // An empty OCR form matches no name.
+                    if (payment != "" && element.Nazwa.ToLower().Contains(payment))
                     {
                         sposobZaplatyb = element;
                     }

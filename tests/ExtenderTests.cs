@@ -73,6 +73,7 @@ namespace ocrExt.Tests
             Assert.Same(byNip, Bound(host, "5260001246").GetKnt());
             Assert.Same(byDigits, Bound(host, "7770001246").GetKnt());
             Assert.Null(Bound(host, "").GetKnt());
+            Assert.Null(Bound(host, null).GetKnt());
         }
 
         [Fact]
@@ -133,6 +134,10 @@ namespace ocrExt.Tests
 
             Assert.Equal("Brak załącznika", new OCRDokExtender { Dokument = noPdf }.OCR());
             Assert.Null(new OCRDokExtender { Dokument = dok }.OCR());
+            var rebound = new OCRDokExtender { Dokument = dok };
+            rebound.Dokument = noPdf;
+            Assert.Null(rebound.DocOcr);
+            Assert.Equal("Brak załącznika", rebound.OCR());
             Assert.Equal("UWAGA! W Pakiecie pozostało 9 stron", new OCRDokExtender { Dokument = manyPages }.OCR());
             host.Credentials("", "");
             Assert.Equal(OCR.OCRDocument("", "", "").Message, new OCRDokExtender { Dokument = dok }.OCR());

@@ -28,6 +28,11 @@ namespace ocrExt.Tests
             Assert.Equal(new[] { "23% 100.00 23.00", "8% 50.00 4.00" },
                 elements.Select(e => $"{e.DefinicjaStawki.Stawka} {e.Netto} {e.VAT}"));
             Assert.Single(dok.Attachments, a => a.Name == "Ocr.txt");
+
+            // A second run replaces the entry's elements and leaves another entry's alone.
+            new OcrDokEwidencjiWorker { Dokument = host.Entry(new ZakupEwidencja(), Host.Invoice) }.OCRDokument();
+            new OcrDokEwidencjiWorker { Dokument = dok }.OCRDokument();
+            Assert.Equal(4, EwidencjaVatModule.GetInstance(host.Session).EleEwidencjiVATT.Count);
         }
 
         [Fact]
