@@ -189,6 +189,7 @@ namespace ocrExt
 
 
                     OcrResp response = OcrComarchLib.OCR.OCRDocument(path, session.apiKey, session.apiSecret);
+                    File.Delete(path);
 
                     if (response != null && response.Document != null)
                     {
@@ -200,11 +201,8 @@ namespace ocrExt
                     }
                     else if (response != null && response.Document == null)
                     {
-                        File.Delete(path);
                         return response.Message;
                     }
-
-                    File.Delete(path);
                 }
 
 
