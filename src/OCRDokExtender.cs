@@ -124,7 +124,7 @@ namespace ocrExt
 
                             var module = Soneta.Business.Db.BusinessModule.GetInstance(Dokument.Session);
                             module.Attachments.AddRow(att);
-                            att.Name = Path.GetFileName("Ocr.txt");
+                            att.Name = "Ocr.txt";
                             att.LoadFromStream(fs);
                             transaction.CommitUI();
                         }
@@ -142,9 +142,9 @@ namespace ocrExt
         {
             try
             {
-                using var texp = new StreamReader(OcrAttachment.SaveToStream());
+                using var reader = new StreamReader(OcrAttachment.SaveToStream());
 
-                var jsontext = texp.ReadToEnd();
+                var jsontext = reader.ReadToEnd();
 
                 DocOcr = JsonConvert.DeserializeObject<DocOCR>(jsontext);
             }
@@ -174,7 +174,7 @@ namespace ocrExt
             if (Attachment != null)
             {
 
-                var path = (Path.GetTempPath() + "\\" + Attachment.Name);
+                var path = Path.GetTempPath() + "\\" + Attachment.Name;
                 // The service takes a file path, so the attachment is written to the temp folder
                 // under its own name.
                 using (var pdf = Attachment.SaveToStream())
@@ -182,13 +182,13 @@ namespace ocrExt
                 int numberOfPages = 0;
                 if (File.Exists(path))
                 {
-                    var session = new CfgOCRExtender();
+                    var cfg = new CfgOCRExtender();
                     // Credentials come from the configuration session of the current login, not
                     // from the database session.
-                    session.Session = Dokument.Session.Login.ConfigSession;
+                    cfg.Session = Dokument.Session.Login.ConfigSession;
 
 
-                    OcrResp response = OcrComarchLib.OCR.OCRDocument(path, session.apiKey, session.apiSecret);
+                    OcrResp response = OcrComarchLib.OCR.OCRDocument(path, cfg.apiKey, cfg.apiSecret);
                     File.Delete(path);
 
                     if (response != null && response.Document != null)
@@ -244,9 +244,9 @@ namespace ocrExt
                 using (var transaction = Dokument.Session.Logout(true))
                 {
 
-                    var core = CRMModule.GetInstance(Dokument.Session);
+                    var crm = CRMModule.GetInstance(Dokument.Session);
                     knt = new Kontrahent();
-                    core.Kontrahenci.AddRow(knt);
+                    crm.Kontrahenci.AddRow(knt);
                     knt.Kod = "?";
                     knt.Nazwa = DocOcr.SellerContractor.CompanyName;
                     knt.EuVAT = DocOcr.SellerContractor.Tin;
@@ -277,18 +277,18 @@ namespace ocrExt
                 // An empty or missing tax number skips the search, so the result is null.
                 if (!string.IsNullOrEmpty(nip))
                 {
-                    var core = CRMModule.GetInstance(Dokument.Session);
+                    var crm = CRMModule.GetInstance(Dokument.Session);
                     var noBlock = new FieldCondition.Equal("Blokada", false);
-                    knt = (Kontrahent)core.Kontrahenci.WgEuVAT[nip][noBlock].CreateView().GetFirst();
+                    knt = (Kontrahent)crm.Kontrahenci.WgEuVAT[nip][noBlock].CreateView().GetFirst();
                     if (knt == null)
                     {
-                        knt = (Kontrahent)core.Kontrahenci.WgNIP[nip][noBlock].CreateView().GetFirst();
+                        knt = (Kontrahent)crm.Kontrahenci.WgNIP[nip][noBlock].CreateView().GetFirst();
                     }
                     if (knt == null)
                     {
                         // Full scan is the slow fallback and also matches blocked contractors;
                         // rows whose numbers throw are skipped.
-                        foreach (Kontrahent k in core.Kontrahenci)
+                        foreach (Kontrahent k in crm.Kontrahenci)
                         {
                             var nipd = nip.Replace("-", "");
                             try
