@@ -74,8 +74,8 @@ namespace ocrExt
         /// </summary>
         public static bool isBania(Session sess)
         {
-            var ss = sess.Login.Database.Name.ToLower();
-            if (ss.ToLower().Contains("bania") || ss.ToLower().Contains("terma") || ss.ToLower() == "bt")
+            var dbName = sess.Login.Database.Name.ToLower();
+            if (dbName.Contains("bania") || dbName.Contains("terma") || dbName == "bt")
             {
                 return true;
             }
@@ -102,10 +102,10 @@ namespace ocrExt
                 }
                 else if (Dokument.BasicDocument != null)
                 {
-                    ocrExt.Dokument = Dokument.BasicDocument as BasicDocument;
+                    ocrExt.Dokument = Dokument.BasicDocument;
                 }
                 SposobZaplaty sposobZaplaty = null;
-                SposobZaplaty sposobZaplatyb = null;
+                SposobZaplaty sposobZaplatyCzesciowy = null;
                 var payment = (ocrExt.DocOcr.Fields.PaymentForm ?? "").Trim().ToLower();
                 // An exact name match wins and stops the loop; otherwise the last partial match
                 // either way is kept.
@@ -119,17 +119,17 @@ namespace ocrExt
                     // An empty OCR form matches no name.
                     if (payment != "" && element.Nazwa.ToLower().Contains(payment))
                     {
-                        sposobZaplatyb = element;
+                        sposobZaplatyCzesciowy = element;
                     }
                     if (payment.Contains(element.Nazwa.ToLower()))
                     {
-                        sposobZaplatyb = element;
+                        sposobZaplatyCzesciowy = element;
                     }
                 }
 
-                if(sposobZaplaty==null && sposobZaplatyb!=null)
+                if(sposobZaplaty==null && sposobZaplatyCzesciowy!=null)
                 {
-                    sposobZaplaty = sposobZaplatyb;
+                    sposobZaplaty = sposobZaplatyCzesciowy;
                 }
                 
 
